@@ -82,7 +82,7 @@ namespace Fiddler.InspectorHost
         {
             try
             {
-                using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous))
+                using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, System.IO.Pipes.PipeOptions.Asynchronous))
                 {
                     // Gives the backend 10000 ms to accept; a timeout falls into the catch below
                     // and shuts the host down.
@@ -344,7 +344,7 @@ namespace Fiddler.InspectorHost
                         }
                     });
                     break;
-                case IpcMessageType.ActivateWindow:
+                case IpcMessageType.ActivateHost:
                     InvokeOnWindow(ActivateWindow);
                     break;
                 case IpcMessageType.SetTopMost:
@@ -363,7 +363,7 @@ namespace Fiddler.InspectorHost
                 case IpcMessageType.ClearSession:
                     InvokeOnWindow(window.ClearSession);
                     break;
-                case IpcMessageType.Shutdown:
+                case IpcMessageType.HostClosed:
                     // The backend announced its own orderly shutdown.
                     ExitApplication();
                     break;
@@ -425,7 +425,7 @@ namespace Fiddler.InspectorHost
             {
                 await this.WriteMessageAsync(
                     pipe,
-                    IpcMessageType.Shutdown,
+                    IpcMessageType.HostClosed,
                     new HostClosedMessage
                     {
                         Reason = "User closed the inspector window."

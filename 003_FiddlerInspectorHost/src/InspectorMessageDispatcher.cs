@@ -53,7 +53,7 @@ internal sealed class InspectorMessageDispatcher : IDisposable
     {
         // Response messages unblock a decode started by command dispatch, so
         // they bypass the command queue instead of waiting behind the command.
-        if (type == IpcMessageType.BodyDecodeResponse)
+        if (type == IpcMessageType.HttpBodyDecoded)
         {
             completeDecode(payload);
             return;
@@ -117,11 +117,11 @@ internal sealed class InspectorMessageDispatcher : IDisposable
     // the FIFO path, retaining the hard backpressure bound.
     private static bool IsPassiveSnapshot(IpcMessageType type, JsonElement payload)
     {
-        // Clear is always passive, whatever its payload.
-        if (type == IpcMessageType.Clear) return true;
-        if (type == IpcMessageType.Scroll && payload.ValueKind == JsonValueKind.Object)
+        // ClearSession is always passive, whatever its payload.
+        if (type == IpcMessageType.ClearSession) return true;
+        if (type == IpcMessageType.ShowSession && payload.ValueKind == JsonValueKind.Object)
         {
-            // A Scroll without an Activate property counts as activating.
+            // A ShowSession without an Activate property counts as activating.
             var activate = true;
             foreach (var property in payload.EnumerateObject())
             {
