@@ -104,7 +104,14 @@ internal static class Program
         {
             try
             {
-                Process.GetProcessById(parentProcessId).WaitForExit();
+                var parent = Process.GetProcessById(parentProcessId);
+                parent.WaitForExit();
+                // Mono's WaitForExit returns at once for a process that is not its child, so the
+                // exit is also polled.
+                while (!parent.HasExited)
+                {
+                    Thread.Sleep(500);
+                }
             }
             catch
             {
