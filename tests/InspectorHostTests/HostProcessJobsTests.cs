@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using Fiddler.InspectorHost.Contracts;
 using Xunit;
 
@@ -99,6 +100,21 @@ namespace InspectorHostTests
                 backend.Expect<HostLogMessage>(IpcMessageType.HostLog, log => log.Message == "Backend reported error [E42]: backend trouble");
 
                 backend.Send(IpcMessageType.HostClosed, new HostClosedMessage());
+                AssertExits(host);
+            }
+        }
+
+        [Fact]
+        public void AUserCloseSendsHostClosed()
+        {
+            using (var backend = new PipeBackend())
+            using (Process host = HostProcess.Start("--pipe " + backend.Name))
+            {
+                backend.WaitForHost();
+                Thread.Sleep(1000);
+                Assert.Equal(1, X11WindowCloser.Close("Fiddler Everywhere - Custom Inspectors"));
+
+                Assert.Equal("User closed the inspector window.", backend.Expect<HostClosedMessage>(IpcMessageType.HostClosed).Reason);
                 AssertExits(host);
             }
         }
