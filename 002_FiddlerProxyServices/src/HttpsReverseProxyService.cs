@@ -85,7 +85,12 @@ namespace Fiddler.ProxyServices
             // Loading the file throws if the path or password is wrong; that exception propagates
             // out of Start.
             X509Certificate2 certificate = new X509Certificate2(pkcs12Filepath, password);
-            certificate.FriendlyName = alias;
+            // FriendlyName can be set only on Windows; elsewhere the setter throws, so the alias is
+            // not applied there.
+            if (OperatingSystem.IsWindows())
+            {
+                certificate.FriendlyName = alias;
+            }
             return FiddlerApplication.CreateProxyEndpoint((int)listenPort, allowRemoteClients, certificate);
         }
 
