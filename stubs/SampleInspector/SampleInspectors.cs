@@ -46,7 +46,15 @@ namespace SampleInspector
 
         protected abstract string Render(Session session);
 
-        protected static int TextScore(string contentType)
+        public override int GetOrder()
+        {
+            return 0;
+        }
+
+        /// <summary>
+        /// High for text and JSON content types.
+        /// </summary>
+        public override int ScoreForContentType(string contentType)
         {
             return contentType.StartsWith("text/", StringComparison.OrdinalIgnoreCase)
                 || contentType.IndexOf("json", StringComparison.OrdinalIgnoreCase) >= 0 ? 80 : 10;
@@ -55,16 +63,6 @@ namespace SampleInspector
 
     public sealed class RequestTextInspector : TextViewInspector, IRequestInspector2
     {
-        public override int GetOrder()
-        {
-            return 0;
-        }
-
-        public override int ScoreForContentType(string contentType)
-        {
-            return TextScore(contentType);
-        }
-
         protected override string Render(Session session)
         {
             return session.oRequest.headers + "\r\n" + Encoding.UTF8.GetString(session.requestBodyBytes);
@@ -73,16 +71,6 @@ namespace SampleInspector
 
     public sealed class ResponseTextInspector : TextViewInspector, IResponseInspector2
     {
-        public override int GetOrder()
-        {
-            return 0;
-        }
-
-        public override int ScoreForContentType(string contentType)
-        {
-            return TextScore(contentType);
-        }
-
         protected override string Render(Session session)
         {
             HTTPResponseHeaders headers = session.oResponse.headers;
