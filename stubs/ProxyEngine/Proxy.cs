@@ -18,6 +18,7 @@ namespace Fiddler
     public class Proxy : IDisposable
     {
         private const int MaxHeadBytes = 64 * 1024;
+        private static readonly string[] HopByHopHeaders = { "Connection", "Proxy-Connection", "Keep-Alive", "Proxy-Authorization" };
         private readonly TcpListener listener;
         private readonly X509Certificate2 serverCertificate;
         private readonly bool decryptConnect;
@@ -197,8 +198,7 @@ namespace Fiddler
 
         private static bool IsHopByHop(string name)
         {
-            return new[] { "Connection", "Proxy-Connection", "Keep-Alive", "Proxy-Authorization" }
-                .Contains(name, StringComparer.OrdinalIgnoreCase);
+            return HopByHopHeaders.Contains(name, StringComparer.OrdinalIgnoreCase);
         }
 
         private static (string Host, int Port) SplitHostPort(string authority, int defaultPort)

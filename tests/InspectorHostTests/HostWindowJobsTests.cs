@@ -77,16 +77,18 @@ namespace InspectorHostTests
             }
         }
 
-        private TabControl Tabs(bool request)
-        {
-            SplitContainer split = window.Controls.OfType<SplitContainer>().Single();
-            return (request ? split.Panel1 : split.Panel2).Controls.OfType<TabControl>().Single();
-        }
-
-        private Control Banner<T>(bool request) where T : Control
+        /// <summary>
+        /// The one control of the type in the request or response pane: its tabs or a banner.
+        /// </summary>
+        private T Pane<T>(bool request) where T : Control
         {
             SplitContainer split = window.Controls.OfType<SplitContainer>().Single();
             return (request ? split.Panel1 : split.Panel2).Controls.OfType<T>().Single();
+        }
+
+        private TabControl Tabs(bool request)
+        {
+            return Pane<TabControl>(request);
         }
 
         private TextBox SelectedView(bool request)
@@ -121,8 +123,8 @@ namespace InspectorHostTests
             Assert.StartsWith("00000000  89 50 4E 47", OnUi(() => SelectedView(false).Text));
             Assert.True(OnUi(() => SelectedView(false).ReadOnly && SelectedView(true).ReadOnly));
             Assert.Contains("{}", OnUi(() => SelectedView(true).Text));
-            Assert.Equal("Response body over the limit", OnUi(() => Banner<Label>(false).Visible ? Banner<Label>(false).Text : null));
-            Assert.False(OnUi(() => Banner<Label>(true).Visible));
+            Assert.Equal("Response body over the limit", OnUi(() => Pane<Label>(false).Visible ? Pane<Label>(false).Text : null));
+            Assert.False(OnUi(() => Pane<Label>(true).Visible));
 
             window.Invoke(new Action(window.Hide));
             backend.Send(IpcMessageType.ShowSession, Session("2", "text/plain", activate: false));
@@ -131,7 +133,7 @@ namespace InspectorHostTests
             backend.Send(IpcMessageType.ActivateHost, new ActivateHostMessage());
             Eventually(() => window.Visible);
             Assert.Equal("ResponseHexInspector", OnUi(() => Tabs(false).SelectedTab.Text));
-            Assert.False(OnUi(() => Banner<Label>(false).Visible));
+            Assert.False(OnUi(() => Pane<Label>(false).Visible));
         }
 
         [Fact]
@@ -154,19 +156,19 @@ namespace InspectorHostTests
             ShowSessionMessage session = Session("1", "text/plain", activate: false);
             session.RequestHeadersRaw += "\r\nContent-Encoding: gzip";
             backend.Send(IpcMessageType.ShowSession, session);
-            Eventually(() => Banner<Button>(true).Visible);
+            Eventually(() => Pane<Button>(true).Visible);
 
-            window.BeginInvoke(new Action(() => ((Button)Banner<Button>(true)).PerformClick()));
+            window.BeginInvoke(new Action(() => Pane<Button>(true).PerformClick()));
             DecodeHttpBodyRequest decode = backend.Expect<DecodeHttpBodyRequest>(IpcMessageType.DecodeHttpBody);
             Assert.False(decode.Silent);
             Assert.Equal(new byte[] { (byte)'{', (byte)'}' }, decode.Body);
             backend.Send(IpcMessageType.HttpBodyDecoded, new DecodeHttpBodyResponse { RequestId = decode.RequestId, Body = new byte[] { (byte)'o', (byte)'k' } });
-            Eventually(() => !Banner<Button>(true).Visible);
+            Eventually(() => !Pane<Button>(true).Visible);
             Assert.EndsWith("Content-Type: application/json\r\nContent-Length: 2\r\n\r\nok", OnUi(() => SelectedView(true).Text));
 
             backend.Send(IpcMessageType.ShowSession, session);
-            Eventually(() => Banner<Button>(true).Visible && !SelectedView(true).Text.EndsWith("ok"));
-            window.BeginInvoke(new Action(() => ((Button)Banner<Button>(true)).PerformClick()));
+            Eventually(() => Pane<Button>(true).Visible && !SelectedView(true).Text.EndsWith("ok"));
+            window.BeginInvoke(new Action(() => Pane<Button>(true).PerformClick()));
             decode = backend.Expect<DecodeHttpBodyRequest>(IpcMessageType.DecodeHttpBody);
             backend.Send(IpcMessageType.HttpBodyDecoded, new DecodeHttpBodyResponse { RequestId = decode.RequestId, Error = "Unsupported content encoding" });
             backend.Expect<HostLogMessage>(IpcMessageType.HostLog, log => log.Level == "Error" && log.Message.EndsWith("request body: Unsupported content encoding"));

@@ -17,11 +17,15 @@ namespace ProxyServicesTests;
 
 public class ProxyServicesJobsTests
 {
+    private static IServiceProvider Services()
+    {
+        return new ServiceCollection().AddFiddlerProxyManager().AddProxyServices().BuildServiceProvider();
+    }
+
     private static IProxyService<TSettings> Service<TSettings>(IServiceProvider services = null)
         where TSettings : ProxyStartSettingsBase
     {
-        services ??= new ServiceCollection().AddFiddlerProxyManager().AddProxyServices().BuildServiceProvider();
-        return services.GetRequiredService<IProxyService<TSettings>>();
+        return (services ?? Services()).GetRequiredService<IProxyService<TSettings>>();
     }
 
     private static string Get(string target, int hostPort) => $"GET {target} HTTP/1.1\r\nHost: 127.0.0.1:{hostPort}\r\n\r\n";
@@ -141,7 +145,7 @@ public class ProxyServicesJobsTests
     [Fact]
     public void StoppingTheNewestServiceLeavesTheRemainingProxyAsOProxy()
     {
-        IServiceProvider services = new ServiceCollection().AddFiddlerProxyManager().AddProxyServices().BuildServiceProvider();
+        IServiceProvider services = Services();
         var reverse = Service<HttpReverseProxyStartSettings>(services);
         var forward = Service<ProxyStartSettings>(services);
         var reverseSettings = new HttpReverseProxyStartSettings { HostPort = 1 };
