@@ -11,8 +11,9 @@ namespace InspectorHostTests
 {
     /// <summary>
     /// BackendConnection and InspectorHostWindow joined as Program joins them, on a UI thread of the
-    /// test's own, with the test playing the backend. One UI thread serves the class, since Mono's
-    /// WinForms posts async continuations to the first UI thread; closing the pipe ends it.
+    /// test's own, with the test playing the backend. One UI thread serves the collection, made
+    /// before any test in it uses WinForms, since Mono's WinForms posts async continuations to the
+    /// thread that first used it; closing the pipe ends it.
     /// </summary>
     public sealed class HostWindowFixture : IDisposable
     {
@@ -44,7 +45,17 @@ namespace InspectorHostTests
         }
     }
 
-    public sealed class HostWindowJobsTests : IClassFixture<HostWindowFixture>
+    /// <summary>
+    /// The tests that use WinForms in this process, all after the fixture's UI thread exists.
+    /// </summary>
+    [CollectionDefinition(Name)]
+    public sealed class HostWindowCollection : ICollectionFixture<HostWindowFixture>
+    {
+        public const string Name = "Host window";
+    }
+
+    [Collection(HostWindowCollection.Name)]
+    public sealed class HostWindowJobsTests
     {
         private readonly PipeBackend backend;
         private readonly InspectorHostWindow window;

@@ -12,6 +12,7 @@ using Xunit;
 
 namespace InspectorHostTests
 {
+    [Collection(HostWindowCollection.Name)]
     public class InspectorLoaderTests
     {
         private static string Built(string fileName) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, fileName);
