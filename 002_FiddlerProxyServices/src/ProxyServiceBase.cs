@@ -43,10 +43,11 @@ namespace Fiddler.ProxyServices
             // Settings are validated even when already listening, so a running service still
             // rejects bad settings.
             this.ValidateStartConditions(proxyStartSettings);
-            // Start is a no-op while listening; a stopped but non-null proxy is disposed before
-            // being replaced.
+            // Start is a no-op while listening; a stopped but non-null proxy is removed from the
+            // manager and disposed before being replaced.
             if (!this.IsListening)
             {
+                this.fiddlerProxyManager.Remove(this.proxy);
                 this.proxy?.Dispose();
                 this.proxy = this.CreateProxy(proxyStartSettings);
                 this.fiddlerProxyManager.Add(this.proxy);
